@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -11,18 +13,32 @@ using Xunit;
 namespace BrileVik.Tests {
     /// <summary>
     /// Ticket sajt na 127.0.0.1 za testove: na svaki zahtjev vraća Served
-    /// (ili 404 kad je null).
+    /// (ili 404 kad je null), preko HTTPS-a sa samopotpisanim Certificate.
     /// </summary>
     internal sealed class Site : IDisposable {
         private readonly HttpListener listener = new HttpListener();
         public readonly string Url;
+        public readonly X509Certificate2 Certificate;
         public byte[] Served = new byte[0];
 
-        public Site() {
+        public Site(bool https = false) {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            Url = (https ? "https" : "http") + "://127.0.0.1:" + port + "/";
             probe.Stop();
+            if (https) {
+                // Mono-ov HttpListener čita certifikat i ključ porta iz
+                // ApplicationData/.mono/httplistener (pod Mono-om XDG_CONFIG_HOME).
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir());
+                var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                        ".mono", "httplistener", port.ToString());
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                OpenSsl("req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -keyout {0}.key -out {0}.pem", file);
+                OpenSsl("x509 -in {0}.pem -outform DER -out {0}.cer", file);
+                OpenSsl("rsa -in {0}.key -outform PVK -pvk-none -out {0}.pvk", file);
+                Certificate = new X509Certificate2(file + ".cer");
+            }
             listener.Prefixes.Add(Url);
             listener.Start();
             Task.Run(() => {
@@ -34,6 +50,17 @@ namespace BrileVik.Tests {
                     context.Response.Close();
                 }
             });
+        }
+
+        private static void OpenSsl(string arguments, string file) {
+            var psi = new ProcessStartInfo("openssl", string.Format(arguments, "\"" + file + "\"")) {
+                UseShellExecute = false, RedirectStandardError = true
+            };
+            using (var p = Process.Start(psi)) {
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
         }
 
         public static string TempDir() {
