@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,7 +31,7 @@ namespace BrileVik.Tests {
             Setup.Install();
             string output;
             // Pokrenuta instalirana kopija (/admin) se ovdje i gasi.
-            Assert.Equal(0, Run("pkill", "-f \"" + AppPaths.InstalledExe + " /admin\"", out output));
+            Assert.Equal(0, Site.Run("pkill", "-f \"" + AppPaths.InstalledExe + " /admin\"", out output));
             Assert.Equal(File.ReadAllBytes(AppPaths.CurrentExe), File.ReadAllBytes(AppPaths.InstalledExe));
             Assert.Equal("{}", File.ReadAllText(Path.Combine(AppPaths.InstallDir, AppPaths.ConfigName)));
         }
@@ -110,7 +109,7 @@ namespace BrileVik.Tests {
             Setup.CreateShortcut();
             Assert.True(Setup.ShortcutExists());
             string info;
-            Assert.Equal(0, Run("lnkinfo", "\"" + AppPaths.ShortcutPath + "\"", out info));
+            Assert.Equal(0, Site.Run("lnkinfo", "\"" + AppPaths.ShortcutPath + "\"", out info));
             Assert.Matches("Local path\\s+: " + Regex.Escape(AppPaths.InstalledExe) + "\n", info);
             Assert.Matches("Working directory\\s+: " + Regex.Escape(AppPaths.InstallDir) + "\n", info);
         }
@@ -121,15 +120,6 @@ namespace BrileVik.Tests {
 
         private static void Call(object owner, string name) {
             owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, null);
-        }
-
-        private static int Run(string file, string arguments, out string output) {
-            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi)) {
-                output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return p.ExitCode;
-            }
         }
     }
 }

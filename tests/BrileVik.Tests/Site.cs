@@ -13,7 +13,7 @@ using Xunit;
 namespace BrileVik.Tests {
     /// <summary>
     /// Ticket sajt na 127.0.0.1 za testove: na svaki zahtjev vraća Served
-    /// (ili 404 kad je null), preko HTTPS-a sa samopotpisanim Certificate.
+    /// (ili 404 kad je null); sa https preko HTTPS-a, sa samopotpisanim Certificate.
     /// </summary>
     internal sealed class Site : IDisposable {
         private readonly HttpListener listener = new HttpListener();
@@ -34,10 +34,11 @@ namespace BrileVik.Tests {
                 var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                         ".mono", "httplistener", port.ToString());
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                OpenSsl("req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -keyout {0}.key -out {0}.pem", file);
-                OpenSsl("x509 -in {0}.pem -outform DER -out {0}.cer", file);
-                OpenSsl("rsa -in {0}.key -outform PVK -pvk-none -out {0}.pvk", file);
-                Certificate = new X509Certificate2(file + ".cer");
+                string key = "\"" + file + ".key\"", cer = file + ".cer", output;
+                Assert.Equal(0, Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -outform DER" +
+                                               " -keyout " + key + " -out \"" + cer + "\"", out output));
+                Assert.Equal(0, Run("openssl", "rsa -in " + key + " -outform PVK -pvk-none -out \"" + file + ".pvk\"", out output));
+                Certificate = new X509Certificate2(cer);
             }
             listener.Prefixes.Add(Url);
             listener.Start();
@@ -52,14 +53,12 @@ namespace BrileVik.Tests {
             });
         }
 
-        private static void OpenSsl(string arguments, string file) {
-            var psi = new ProcessStartInfo("openssl", string.Format(arguments, "\"" + file + "\"")) {
-                UseShellExecute = false, RedirectStandardError = true
-            };
+        internal static int Run(string file, string arguments, out string output) {
+            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi)) {
-                p.StandardError.ReadToEnd();
+                output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
+                return p.ExitCode;
             }
         }
 
