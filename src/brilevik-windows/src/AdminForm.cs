@@ -11,7 +11,7 @@ namespace BrileVik {
     internal sealed class AdminForm : Form {
         private readonly bool installed = AppPaths.IsInstalled;
 
-        private readonly System.Windows.Forms.Label lblSave;
+        private readonly Label lblSave;
 
         private readonly TextBox txtUrl = new TextBox();
         private readonly ComboBox cmbDepartment = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -21,10 +21,10 @@ namespace BrileVik {
         private readonly TextBox txtLoc = new TextBox { MaxLength = 100 };
         private readonly TextBox txtOpis = new TextBox { MaxLength = 100 };
 
-        private readonly System.Windows.Forms.Label lblTask;
+        private readonly Label lblTask;
         private readonly Button btnTask;
 
-        private readonly System.Windows.Forms.Label lblShortcut;
+        private readonly Label lblShortcut;
         private static readonly string[] DepartmentLabels = {
             "Pošalji na klasifikaciju", "Tehnička podrška", "Servis"
         };
@@ -163,7 +163,7 @@ namespace BrileVik {
             };
         }
 
-        private static System.Windows.Forms.Label Wrap(System.Windows.Forms.Label l, int width) {
+        private static Label Wrap(Label l, int width) {
             l.MaximumSize = new Size(width - Ui.S(24), 0);
             return l;
         }
@@ -284,7 +284,7 @@ namespace BrileVik {
 
         // -------------------------------------------------------------
 
-        private static void SetStatus(System.Windows.Forms.Label label, string text, Color color) {
+        private static void SetStatus(Label label, string text, Color color) {
             label.Text = text;
             label.ForeColor = color;
         }
