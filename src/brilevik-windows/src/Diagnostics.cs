@@ -60,8 +60,7 @@ namespace BrileVik {
                 if (nic.OperationalStatus != OperationalStatus.Up ||
                     nic.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                     continue;
-                var ipProps = nic.GetIPProperties();
-                foreach (var ua in ipProps.UnicastAddresses) {
+                foreach (var ua in nic.GetIPProperties().UnicastAddresses) {
                     if (ua.Address.AddressFamily == AddressFamily.InterNetwork)
                         yield return ua.Address;
                 }
@@ -240,7 +239,7 @@ namespace BrileVik {
             yield return AnyDeskFromUninstallKey(Microsoft.Win32.RegistryView.Registry32);
             yield return AnyDeskFromUninstallKey(Microsoft.Win32.RegistryView.Registry64);
             // Pokrenut preuzet AnyDesk.exe (Desktop/, Downloads/).
-            foreach (var proc in SafeProcesses("AnyDesk")) yield return proc;
+            foreach (var path in RunningExePaths("AnyDesk")) yield return path;
             var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             // Desktop je nekad preusmjeren na OneDrive pa stvarni \Desktop izostane.
             yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "AnyDesk.exe");
@@ -282,7 +281,7 @@ namespace BrileVik {
 
         // MainModule procesa drugih sesija često nije dostupan, pa se greška
         // guta po procesu umjesto da blokira cijelu dijagnostiku.
-        private static List<string> SafeProcesses(string name) {
+        private static List<string> RunningExePaths(string name) {
             var list = new List<string>();
             try {
                 foreach (var pr in System.Diagnostics.Process.GetProcessesByName(name)) {
